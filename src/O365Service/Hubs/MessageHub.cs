@@ -1,0 +1,26 @@
+using Microsoft.AspNetCore.SignalR;
+using O365Service.Helpers;
+using TCX.Configuration;
+
+namespace O365Service.Hubs;
+
+public class MessageHub : Hub
+{
+
+
+    public override async Task OnConnectedAsync()
+    {
+        bool _validate = JwtMiddleware.ValidateToken(Context.GetHttpContext().Request.Query["token"]);
+        if (_validate)
+        {
+            await Clients.Caller.SendAsync("GetConnectionId", Context.ConnectionId);
+        }
+        else
+        {
+
+            await Clients.Caller.SendAsync("ServerMessage", "Your Token Is Invalid!");
+            Context.Abort();
+        }
+
+    }
+}

@@ -1,0 +1,5 @@
+namespace O365SyncService.Functions;
+
+    public partial class CallChecker
+    {
+    }
