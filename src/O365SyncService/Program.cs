@@ -26,7 +26,7 @@ using O365SyncService.Helpers;
 using O365SyncService.Tools;
 using Newtonsoft.Json.Linq;
 using O365Service.Helpers;
-using TCX.TAPI;
+using Serilog.Exceptions;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Hosting.Systemd;
 using O365Service.Hubs;
@@ -83,7 +83,7 @@ namespace O365SyncService
 
                     using (HttpClient client = new HttpClient())
                     {
-                        string externalIp = await client.GetStringAsync("https://api.ipify.org");
+                        string externalIp = await client.GetStringAsync(config["ExternalIpUrl"]);
                         externalIpAddress = externalIp;
                         Console.WriteLine("Your External IP is  " + externalIpAddress);
                     }
@@ -142,7 +142,7 @@ namespace O365SyncService
             if (!licenseStatus.result)
             {
                 Log.Error(licenseStatus.message);
-                await host.StopAsync();
+                _ = host.StopAsync(); // not awaited: the scheduler that runs this check waits for it before the host can stop
             }
 
             if (updateStatus.success == false)

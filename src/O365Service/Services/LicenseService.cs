@@ -59,7 +59,7 @@ public class LicenseService
             using (HttpClient client = new HttpClient())
             {
                 var _responseLicence =
-                    await client.PostAsync("https://license.vendor.example/api/license-detail",
+                    await client.PostAsync(config["LicenseServerUrl"],
                         _stringContent);
                 if (_responseLicence.StatusCode != System.Net.HttpStatusCode.OK)
                 {
@@ -75,7 +75,7 @@ public class LicenseService
                     else
                     {
                         Serilog.Log.Error("Server halted due to : " + _responseLicence.ReasonPhrase + " error!");
-                        await Program.host.StopAsync();
+                        _ = Program.host.StopAsync();
                     }
                 }
 
@@ -86,7 +86,7 @@ public class LicenseService
         catch (Exception ex)
         {
             Serilog.Log.Error("License Server Error: " + ex.Message);
-            await Program.host.StopAsync();
+            _ = Program.host.StopAsync();
         }
 
         return _makeResult;

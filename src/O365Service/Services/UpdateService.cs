@@ -44,7 +44,7 @@ public class UpdateService
         using (HttpClient client = new HttpClient())
         {
             var _responseUpdate =
-                await client.PostAsJsonAsync("https://license.vendor.example/api/license-version-control",
+                await client.PostAsJsonAsync(O365SyncService.Program.config["UpdateServerUrl"],
                     data);
             var _responseBody = await _responseUpdate.Content.ReadAsStringAsync();
             if (_responseUpdate.StatusCode == System.Net.HttpStatusCode.OK)

@@ -1,5 +1,4 @@
 using TCX.Configuration;
-using TCX.PBXAPI;
 using O365Service.Objects;
 using Timer = System.Timers.Timer;
 using System.Timers;

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
-using O365Service.Model;
-using O365Service.O365;
 using Serilog;
 using TCX.Configuration;
 using Newtonsoft.Json.Linq;
