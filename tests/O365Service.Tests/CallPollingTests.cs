@@ -151,7 +151,7 @@ public class CallPollingTests
         var transferred = hub.Expect(1042, "HANGUP");
         Assert.Equal(("101", "TRANSFER"), ((string)transferred["destinationNumber"], (string)transferred["hangupReason"]));
         var target = hub.Expect(1042, "RINGING");
-        Assert.Equal(("104", Caller), ((string)target["destinationNumber"], (string)target["updateNumber"]));
+        Assert.Equal(("104", Caller, "104@pbx.example"), ((string)target["destinationNumber"], (string)target["updateNumber"], (string)target["extensionMailAddress"]));
         await _service.Pbx(Leg("Updated", 146, 1042, "extension.104", "Finished", Caller, "externalline.10000"));
         Assert.Equal("104", (string)hub.Expect(1042, "ACTIVE")["destinationNumber"]);
 
@@ -191,5 +191,177 @@ public class CallPollingTests
             Leg("Deleted", 152, 1052, "extension.102", "Established", Caller, "externalline.10000"),
             Leg("Deleted", 154, 1052, "specialmenu.999", "Connected", Caller, "externalline.10000"));
         Assert.Null(hub.Next(1052, TimeSpan.FromSeconds(2.5)));
+    }
+
+    [Fact]
+    public async Task ConsultFromAnOutboundCall_RingsAndHangsUp_AndCallsBesideItGoOn()
+    {
+        await _service.EnsureRunning();
+        await using var hub = await _service.ConnectHub();
+
+        // 101 is on an outbound call, which Check does not follow, and consults 102 from it.
+        await _service.Pbx(
+            Leg("Inserted", 161, 1061, "extension.101", "Dialing", "05559990001", "externalline.10000"),
+            Leg("Inserted", 162, 1061, "externalline.10000", "Ringing", "05559990001", "extension.101"),
+            Leg("Updated", 162, 1061, "externalline.10000", "Connected", "05559990001", "extension.101"),
+            Leg("Inserted", 163, 1062, "extension.102", "Established", "101", "extension.101"),
+            Leg("Inserted", 164, 1063, "extension.103", "Established", Caller, "externalline.10000"));
+        Assert.Equal("102", (string)hub.Expect(1062, "RINGING")["destinationNumber"]);
+        Assert.Equal("103", (string)hub.Expect(1063, "RINGING")["destinationNumber"]);
+
+        // The consult ends while the outbound call and the other call live on.
+        await _service.Pbx(Leg("Deleted", 163, 1062, "extension.102", "Established", "101", "extension.101"));
+        Assert.Equal("NO_ANSWER", (string)hub.Expect(1062, "HANGUP")["hangupReason"]);
+
+        await _service.Pbx(
+            Leg("Deleted", 164, 1063, "extension.103", "Established", Caller, "externalline.10000"),
+            Leg("Deleted", 162, 1061, "externalline.10000", "Connected", "05559990001", "extension.101"),
+            Leg("Deleted", 161, 1061, "extension.101", "Dialing", "05559990001", "externalline.10000"));
+        Assert.Equal("NO_ANSWER", (string)hub.Expect(1063, "HANGUP")["hangupReason"]);
+    }
+
+    [Fact]
+    public async Task AttendedTransferWhoseConsultEndsAPassBefore_MovesTheCallToItsTarget()
+    {
+        await _service.EnsureRunning();
+        await using var hub = await _service.ConnectHub();
+
+        await _service.Pbx(
+            Leg("Inserted", 171, 1071, "externalline.10000", "Connected", Caller, "extension.103"),
+            Leg("Inserted", 172, 1071, "extension.103", "Established", Caller, "externalline.10000"));
+        hub.Expect(1071, "RINGING");
+        await _service.Pbx(Leg("Updated", 172, 1071, "extension.103", "Finished", Caller, "externalline.10000"));
+        hub.Expect(1071, "ACTIVE");
+
+        // 103 consults 104; the consult and 103's leg go, and a pass later the call is at 104.
+        await _service.Pbx(
+            Leg("Inserted", 173, 1072, "extension.103", "Dialing", "104", "extension.104"),
+            Leg("Inserted", 174, 1072, "extension.104", "Established", "103", "extension.103"));
+        hub.Expect(1072, "RINGING");
+        await _service.Pbx(Leg("Updated", 174, 1072, "extension.104", "Finished", "103", "extension.103"));
+        hub.Expect(1072, "ACTIVE");
+        await _service.Pbx(
+            Leg("Deleted", 174, 1072, "extension.104", "Finished", "103", "extension.103"),
+            Leg("Deleted", 173, 1072, "extension.103", "Dialing", "104", "extension.104"),
+            Leg("Deleted", 172, 1071, "extension.103", "Finished", Caller, "externalline.10000"));
+        hub.Expect(1072, "HANGUP");
+        await _service.Pbx(Leg("Inserted", 175, 1071, "extension.104", "Finished", Caller, "externalline.10000"));
+        var left = hub.Expect(1071, "HANGUP");
+        Assert.Equal(("103", "TRANSFER"), ((string)left["destinationNumber"], (string)left["hangupReason"]));
+        Assert.Equal("104", (string)hub.Expect(1071, "RINGING")["destinationNumber"]);
+        Assert.Equal("104", (string)hub.Expect(1071, "ACTIVE")["destinationNumber"]);
+
+        await _service.Pbx(
+            Leg("Deleted", 175, 1071, "extension.104", "Finished", Caller, "externalline.10000"),
+            Leg("Deleted", 171, 1071, "externalline.10000", "Connected", Caller, "extension.103"));
+        Assert.Equal("NORMAL", (string)hub.Expect(1071, "HANGUP")["hangupReason"]);
+    }
+
+    [Fact]
+    public async Task TwoRingGroupCallsAtOnce_EachMemberRingsOnceAndHangsUpOnce()
+    {
+        await _service.EnsureRunning();
+        await using var hub = await _service.ConnectHub();
+
+        await _service.Pbx(
+            Leg("Inserted", 181, 1081, "externalline.10000", "Connected", "05550000001", "ringgroup.700"),
+            Leg("Inserted", 182, 1081, "extension.101", "Established", "05550000001", originatedBy: "ringgroup.700"),
+            Leg("Inserted", 183, 1081, "extension.102", "Established", "05550000001", originatedBy: "ringgroup.700"),
+            Leg("Inserted", 184, 1082, "externalline.10000", "Connected", "05550000002", "ringgroup.700"),
+            Leg("Inserted", 185, 1082, "extension.103", "Established", "05550000002", originatedBy: "ringgroup.700"),
+            Leg("Inserted", 186, 1082, "extension.104", "Established", "05550000002", originatedBy: "ringgroup.700"));
+        Assert.Equal("101", (string)hub.Expect(1081, "RINGING")["destinationNumber"]);
+        Assert.Equal("102", (string)hub.Expect(1081, "RINGING")["destinationNumber"]);
+        Assert.Equal("103", (string)hub.Expect(1082, "RINGING")["destinationNumber"]);
+        Assert.Equal("104", (string)hub.Expect(1082, "RINGING")["destinationNumber"]);
+
+        await _service.Pbx(Leg("Updated", 183, 1081, "extension.102", "Finished", "05550000001", originatedBy: "ringgroup.700"));
+        var missed = hub.Expect(1081, "HANGUP");
+        Assert.Equal(("101", "NO_ANSWER"), ((string)missed["destinationNumber"], (string)missed["hangupReason"]));
+        Assert.Equal("102", (string)hub.Expect(1081, "ACTIVE")["destinationNumber"]);
+        Assert.Null(hub.Next(1081, TimeSpan.FromSeconds(2.5)));
+        Assert.Null(hub.Next(1082, TimeSpan.Zero));
+
+        // A member whose leg goes while the other still rings is hung up at once.
+        await _service.Pbx(Leg("Deleted", 185, 1082, "extension.103", "Established", "05550000002", originatedBy: "ringgroup.700"));
+        Assert.Equal("103", (string)hub.Expect(1082, "HANGUP")["destinationNumber"]);
+
+        await _service.Pbx(
+            Leg("Deleted", 182, 1081, "extension.101", "Established", "05550000001", originatedBy: "ringgroup.700"),
+            Leg("Deleted", 183, 1081, "extension.102", "Finished", "05550000001", originatedBy: "ringgroup.700"),
+            Leg("Deleted", 181, 1081, "externalline.10000", "Connected", "05550000001", "ringgroup.700"),
+            Leg("Deleted", 186, 1082, "extension.104", "Established", "05550000002", originatedBy: "ringgroup.700"),
+            Leg("Deleted", 184, 1082, "externalline.10000", "Connected", "05550000002", "ringgroup.700"));
+        Assert.Equal("NORMAL", (string)hub.Expect(1081, "HANGUP")["hangupReason"]);
+        var last = hub.Expect(1082, "HANGUP");
+        Assert.Equal(("104", "NO_ANSWER"), ((string)last["destinationNumber"], (string)last["hangupReason"]));
+    }
+
+    [Fact]
+    public async Task HuntBy3sQueueCall_HangsUpItsFirstMembers_ThenRingsTheNext()
+    {
+        await _service.EnsureRunning();
+        await using var hub = await _service.ConnectHub();
+        var logMark = LogText().Length;
+
+        await _service.Pbx(
+            Leg("Inserted", 191, 1091, "externalline.10000", "Connected", Caller, "queue.802"),
+            Leg("Inserted", 192, 1091, "queue.802", "Finished", Caller, "externalline.10000"),
+            Leg("Inserted", 193, 1091, "extension.101", "Established", Caller, "queue.802"),
+            Leg("Inserted", 194, 1091, "extension.102", "Established", Caller, "queue.802"),
+            Leg("Inserted", 195, 1091, "extension.103", "Established", Caller, "queue.802"));
+        for (var member = 101; member <= 103; member++)
+        {
+            Assert.Equal(member.ToString(), (string)hub.Expect(1091, "RINGING")["destinationNumber"]);
+        }
+
+        await _service.Pbx(
+            Leg("Deleted", 193, 1091, "extension.101", "Established", Caller, "queue.802"),
+            Leg("Deleted", 194, 1091, "extension.102", "Established", Caller, "queue.802"),
+            Leg("Deleted", 195, 1091, "extension.103", "Established", Caller, "queue.802"));
+        for (var member = 101; member <= 103; member++)
+        {
+            var gone = hub.Expect(1091, "HANGUP");
+            Assert.Equal((member.ToString(), "NO_ANSWER"), ((string)gone["destinationNumber"], (string)gone["hangupReason"]));
+        }
+
+        await _service.Pbx(Leg("Inserted", 196, 1091, "extension.104", "Established", Caller, "queue.802"));
+        Assert.Equal("104", (string)hub.Expect(1091, "RINGING")["destinationNumber"]);
+
+        await _service.Pbx(
+            Leg("Deleted", 196, 1091, "extension.104", "Established", Caller, "queue.802"),
+            Leg("Deleted", 192, 1091, "queue.802", "Finished", Caller, "externalline.10000"),
+            Leg("Deleted", 191, 1091, "externalline.10000", "Connected", Caller, "queue.802"));
+        Assert.Equal("104", (string)hub.Expect(1091, "HANGUP")["destinationNumber"]);
+        Assert.DoesNotContain("[ERR]", LogText()[logMark..]);
+    }
+
+    [Fact]
+    public async Task PickupOfACallThatTheEventsDoNotFollow_IsActiveWithNoError()
+    {
+        await _service.EnsureRunning();
+        await using var hub = await _service.ConnectHub();
+        var logMark = LogText().Length;
+
+        // 104's outbound call gives the events a record of their own.
+        await _service.Pbx(
+            Leg("Inserted", 301, 1101, "extension.104", "Dialing", "05559990002", "externalline.10000"),
+            Leg("Inserted", 302, 1101, "externalline.10000", "Ringing", "05559990002", "extension.104"),
+            Leg("Inserted", 303, 1102, "externalline.10000", "Connected", Caller, "extension.101"),
+            Leg("Inserted", 304, 1102, "extension.101", "Established", Caller, "externalline.10000"));
+        hub.Expect(1101, "RINGING");
+        hub.Expect(1102, "RINGING");
+        await _service.Pbx(
+            Leg("Deleted", 304, 1102, "extension.101", "Established", Caller, "externalline.10000"),
+            Leg("Inserted", 305, 1102, "extension.103", "Finished", "*20*", "externalline.10000"));
+        Assert.Equal("103", (string)hub.Expect(1102, "ACTIVE_PICKUP")["destinationNumber"]);
+        Assert.DoesNotContain("[ERR]", LogText()[logMark..]);
+
+        await _service.Pbx(
+            Leg("Deleted", 305, 1102, "extension.103", "Finished", "*20*", "externalline.10000"),
+            Leg("Deleted", 303, 1102, "externalline.10000", "Connected", Caller, "extension.101"),
+            Leg("Deleted", 302, 1101, "externalline.10000", "Ringing", "05559990002", "extension.104"),
+            Leg("Deleted", 301, 1101, "extension.104", "Dialing", "05559990002", "externalline.10000"));
+        hub.Expect(1102, "HANGUP");
     }
 }

@@ -66,6 +66,13 @@ public sealed class ServiceFixture : IDisposable
         get { lock (_output) return _output.Length; }
     }
 
+    /// <summary>What the service has written to logs/ today.</summary>
+    public static string LogText()
+    {
+        using var log = new FileStream($"logs/log{DateTime.Now:yyyyMMdd}.txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(log).ReadToEnd();
+    }
+
     public async Task EnsureRunning()
     {
         // The service stops at each minute's turn: a test begins only with most of a minute before it.

@@ -65,12 +65,12 @@ public partial class CallChecker
                         if (ac.DN != null && ac.InternalParty != null && ac.OriginatedBy != null && incomingCostumer.CallID != null && ac.DN.ToString().Contains("extension") && ac.Status == ConnectionStatus.Ringing && ac.InternalParty.ToString().Contains("externalline") && ac.OriginatedBy.ToString().Contains("ringgroup"))
                             return;
                         // For this party value the lookup by outside number cannot find the call,
-                        // so the record is taken by CallID instead; the result is null when
-                        // nothing matches, and the later property reads then throw into the catch.
+                        // so the record is taken by CallID instead; when nothing matches, the call
+                        // goes on as one with no tracked record.
                         if (ac.ExternalParty == "*20*")
                         {
                             // Dictionary'yi döngüye sokup CallID ac.CallID ile eşleşen ilk öğeyi bulun
-                            incomingCostumer = CustomerDictionary.FirstOrDefault(x => int.Parse(x.Value.CallID) == ac.CallID).Value;
+                            incomingCostumer = CustomerDictionary.FirstOrDefault(x => int.Parse(x.Value.CallID) == ac.CallID).Value ?? new CallData();
                         }
 
                         // Dumps every tracked call to the log on each connection event, so log

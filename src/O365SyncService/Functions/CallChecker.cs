@@ -27,10 +27,8 @@ namespace O365SyncService.Functions
         {
             try
             {
-                // Both lists start empty on every call. destinationNumbersRingAll collects the
-                // ring-group member numbers seen in this pass, and destCopy holds the snapshot
-                // used after the scan.
-                var destCopy = new List<string>();
+                // The list starts empty on every call. destinationNumbersRingAll collects the
+                // ring-group member numbers seen in this pass, for the check after the scan.
                 var destinationNumbersRingAll = new List<string>();
                 // Live connections grouped by call id. One call can have several connections, such
                 // as ringing members, IVR legs and queue legs.
@@ -212,7 +210,7 @@ namespace O365SyncService.Functions
                                         RingGroup[callData.callId].Remove(activeConnection.DN.Number);
                                         destinationNumbersRingAll =
                                             _callCheckHelperMethods.Value.RingGroupHangups(destinationNumbersRingAll,
-                                                RingGroup);
+                                                new() { [callData.callId] = RingGroup[callData.callId] });
                                         RingGroup.Remove(callData.callId);
                                         var activeToRinging = new SocketMessage()
                                         {
@@ -331,9 +329,9 @@ namespace O365SyncService.Functions
                                     LogHelper.Log($"{activeConnection.ToString()}", "C:\\Users\\Administrator\\Desktop\\O365ServiceV20\\O365Service\\Functions\\CallChecker.cs", 351);
                                     // The flag and AttendedCallId are set further down, when a
                                     // later call is linked to this one. AttendedCallId then holds
-                                    // that later call's id, which must still be in ActiveCalls
-                                    // because it is indexed directly.
-                                    if (callData.AttendedCallFlag)
+                                    // that later call's id. Once that call is no longer tracked,
+                                    // the transfer is reported as a blind one.
+                                    if (callData.AttendedCallFlag && ActiveCalls.GetValueOrDefault(callData.AttendedCallId) != null)
                                     {
                                         var hangupParentCall = new SocketMessage()
                                         {
@@ -407,7 +405,7 @@ namespace O365SyncService.Functions
                                             destinationNumber = changedNumber,
                                             extensionId = changedNumber,
                                             extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x =>
-                                                x.Number == (callData.destinationNumber)).FirstOrDefault()?.EmailAddress,
+                                                x.Number == changedNumber).FirstOrDefault()?.EmailAddress,
                                             message = "CALLSTATE",
                                             status = "RINGING", 
                                             updateNumber = callData.callerNumber, 
@@ -538,10 +536,9 @@ namespace O365SyncService.Functions
                                 };
                                 newCall.callerNumber = newCall.direction.Equals("Inbound") || newCall.direction.Equals("Internal") ? activeConnection.ExternalParty : activeConnection.DN.Number;
                                 newCall.destinationNumber = newCall.direction.Equals("Inbound") || newCall.direction.Equals("Internal") ? activeConnection.DN.Number : activeConnection.ExternalParty;
-                                // A result above zero is used as the key of an already tracked
-                                // call. That call is linked to this one and flagged, which the
-                                // transfer branch above relies on. It must be in ActiveCalls and
-                                // non-null.
+                                // A result that ActiveCalls holds is an already tracked call.
+                                // That call is linked to this one and flagged, which the transfer
+                                // branch above relies on. Any other result links nothing.
                                 newCall.AttendedCallId = _callCheckHelperMethods.Value.AttendedTransferID(newCall.callerNumber, newCall.destinationNumber, newCall.callId);
                                                 
                                                 
@@ -550,7 +547,7 @@ namespace O365SyncService.Functions
                                 if (!newCall.direction.Equals("Outbound") && !newCall.callerNumber.Equals("MakeCall"))
                                 {
                                     
-                                    if (newCall.AttendedCallId > 0)
+                                    if (ActiveCalls.GetValueOrDefault(newCall.AttendedCallId) != null)
                                     {
                                         ActiveCalls[newCall.AttendedCallId].AttendedCallId = newCall.callId;
                                         ActiveCalls[newCall.AttendedCallId].AttendedCallFlag = true;
@@ -686,10 +683,8 @@ namespace O365SyncService.Functions
                 // After the scan, ring-group members that no longer ring are reported as hung up.
                 foreach (var item in RingGroup)
                 {
-                    // destCopy holds the list as it stood when the previous group was visited. It
-                    // starts empty on every call, so the first group visited in a pass only seeds
-                    // it. The check runs when the current list and that snapshot differ in length.
-                    if (destinationNumbersRingAll.Count != destCopy.Count && destCopy.Count > 0)
+                    // The check runs when a member of the group was not seen in this pass.
+                    if (RingGroup[item.Key].Keys.Except(destinationNumbersRingAll).Any())
                     {
                         // Members whose number is not in the list are taken as gone. Example:
                         // group keys 101, 102 and 103 with list 101 and 103 give 102.
@@ -724,13 +719,14 @@ namespace O365SyncService.Functions
                             }
 
                             // Once the group is empty, a call from a RingAll queue stays tracked,
-                            // marked ivr_pass. Otherwise the group is removed and the call is
-                            // nulled.
+                            // marked ivr_pass, and a HuntBy3s or First3Available queue keeps its
+                            // group for the members that ring next. Otherwise the group is removed
+                            // and the call is nulled.
                             if (RingGroup.ContainsKey(item.Key) && RingGroup[item.Key].Count == 0)
                             {
                                 // QueueIdDictionary is keyed by CallID as the API gives it, while
                                 // RingGroup and ActiveCalls use UInt32, hence the cast back.
-                                if(QueueIdDictionary.ContainsKey((Int32)callId) && (!QueueGroupStrats[QueueIdDictionary[(Int32)callId]].Equals("HuntBy3s") || !QueueGroupStrats[QueueIdDictionary[(Int32)callId]].Equals("First3Available"))){
+                                if(QueueIdDictionary.ContainsKey((Int32)callId) && (!QueueGroupStrats[QueueIdDictionary[(Int32)callId]].Equals("HuntBy3s") && !QueueGroupStrats[QueueIdDictionary[(Int32)callId]].Equals("First3Available"))){
                                     if (QueueGroupStrats[QueueIdDictionary[(Int32)callId]].Equals("RingAll"))
                                     {
                                         ActiveCalls[item.Key].destinationNumber = "ivr_pass";
@@ -748,22 +744,12 @@ namespace O365SyncService.Functions
                             }
                         }
                     }
-
-                    // The current list becomes the snapshot and is emptied before the next group
-                    // is checked.
-                    if (destinationNumbersRingAll.Count > 0)
-                    {
-                        destCopy = destinationNumbersRingAll.ToList();
-                        destinationNumbersRingAll.Clear();
-                    }
-
-
                 }
 
-                // The key sets are compared only when the counts differ. For example, tracked 10,
-                // 11 and 12 against live 11 leave 10 and 12.
+                // Tracked calls that are no longer live are retired. For example, tracked 10, 11
+                // and 12 against live 11 and 13 leave 10 and 12.
                 var keyArray = new List<UInt32>(ActiveCalls.Keys);
-                if (keyArray.Count != PhoneSystem.Root.GetActiveConnectionsByCallID().Count)
+                if (keyArray.Except(PhoneSystem.Root.GetActiveConnectionsByCallID().Keys).Any())
                 {
 
                     // This is a fresh snapshot, taken after the messages above were sent.
