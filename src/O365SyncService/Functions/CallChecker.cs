@@ -683,12 +683,11 @@ namespace O365SyncService.Functions
                 // After the scan, ring-group members that no longer ring are reported as hung up.
                 foreach (var item in RingGroup)
                 {
-                    // The check runs when a member of the group was not seen in this pass.
-                    if (RingGroup[item.Key].Keys.Except(destinationNumbersRingAll).Any())
+                    // Members whose number was not seen in this pass are taken as gone. Example:
+                    // group keys 101, 102 and 103 with list 101 and 103 give 102.
+                    var missinganumbers = RingGroup[item.Key].Keys.ToList().Except(destinationNumbersRingAll).ToList();
+                    if (missinganumbers.Count > 0)
                     {
-                        // Members whose number is not in the list are taken as gone. Example:
-                        // group keys 101, 102 and 103 with list 101 and 103 give 102.
-                        var missinganumbers = RingGroup[item.Key].Keys.ToList().Except(destinationNumbersRingAll).ToList();
                         foreach (var number in missinganumbers)
                         {
                             var callId = RingGroup[item.Key][number].callId;
