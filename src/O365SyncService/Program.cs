@@ -221,6 +221,7 @@ namespace O365SyncService
             {
                 _phoneSystem?.Disconnect();
                 Log.Error(e.ToString());
+                throw;
             }
             return Task.FromResult(PhoneSystem.Root);
         }

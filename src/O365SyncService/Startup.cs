@@ -58,9 +58,10 @@ namespace O365SyncService
             {
                 options.AddPolicy("ApiCorsPolicy", builder =>
                 {
+                    // Credentials go only to the web clients' own origins, listed in appsettings.json.
                     builder.AllowAnyMethod().AllowAnyHeader()
                     .AllowCredentials()
-                    .SetIsOriginAllowed(hostName => true);
+                    .WithOrigins(Configuration.GetSection("CorsOrigins").Get<string[]>() ?? Array.Empty<string>());
                 });
             });
 

@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using static O365Service.Tests.ServiceFixture;
 
 namespace O365Service.Tests;
@@ -363,5 +364,53 @@ public class CallPollingTests
             Leg("Deleted", 302, 1101, "externalline.10000", "Ringing", "05559990002", "extension.104"),
             Leg("Deleted", 301, 1101, "extension.104", "Dialing", "05559990002", "externalline.10000"));
         hub.Expect(1102, "HANGUP");
+    }
+
+    [Fact]
+    public async Task AnsweredCallHandedToARingAllQueue_IsFollowedAsARingGroup()
+    {
+        await _service.EnsureRunning();
+        await using var hub = await _service.ConnectHub();
+        var logMark = LogText().Length;
+
+        await _service.Pbx(
+            Leg("Inserted", 311, 1111, "externalline.10000", "Connected", Caller, "extension.103"),
+            Leg("Inserted", 312, 1111, "extension.103", "Established", Caller, "externalline.10000"));
+        hub.Expect(1111, "RINGING");
+        await _service.Pbx(Leg("Updated", 312, 1111, "extension.103", "Finished", Caller, "externalline.10000"));
+        hub.Expect(1111, "ACTIVE");
+
+        // 103 hands the call to queue 800, which rings all its members.
+        await _service.Pbx(
+            Leg("Deleted", 312, 1111, "extension.103", "Finished", Caller, "externalline.10000"),
+            Leg("Inserted", 313, 1111, "queue.800", "Finished", Caller, "externalline.10000"));
+        var left = hub.Expect(1111, "HANGUP");
+        Assert.Equal(("103", "TRANSFER"), ((string)left["destinationNumber"], (string)left["hangupReason"]));
+        await _service.Pbx(
+            Leg("Inserted", 314, 1111, "extension.101", "Established", Caller, "queue.800"),
+            Leg("Inserted", 315, 1111, "extension.102", "Established", Caller, "queue.800"));
+        Assert.NotNull(Until(hub, 1111, "RINGING", "102"));
+
+        await _service.Pbx(Leg("Updated", 314, 1111, "extension.101", "Finished", Caller, "queue.800"));
+        Assert.NotNull(Until(hub, 1111, "ACTIVE", "101"));
+
+        await _service.Pbx(
+            Leg("Deleted", 315, 1111, "extension.102", "Established", Caller, "queue.800"),
+            Leg("Deleted", 314, 1111, "extension.101", "Finished", Caller, "queue.800"),
+            Leg("Deleted", 313, 1111, "queue.800", "Finished", Caller, "externalline.10000"),
+            Leg("Deleted", 311, 1111, "externalline.10000", "Connected", Caller, "extension.103"));
+        Assert.Equal("NORMAL", (string)Until(hub, 1111, "HANGUP", "101")?["hangupReason"]);
+        Assert.DoesNotContain("[ERR]", LogText()[logMark..]);
+    }
+
+    /// <summary>The first call state for this call with this status and destination; those before it are passed over.</summary>
+    private static JObject Until(HubClient hub, int callId, string status, string destination)
+    {
+        for (var message = hub.Next(callId); message != null; message = hub.Next(callId))
+        {
+            if ((string)message["status"] == status && (string)message["destinationNumber"] == destination) return message;
+        }
+
+        return null;
     }
 }

@@ -14,9 +14,9 @@ public class PbxEventTests
         _service = service;
     }
 
-    private Task Dial(int id, int callId, string extension) => _service.Pbx(
-        Leg("Inserted", id, callId, "extension." + extension, "Dialing", Called, "externalline.10000"),
-        Leg("Inserted", id + 1, callId, "externalline.10000", "Ringing", Called, "extension." + extension));
+    private Task Dial(int id, int callId, string extension, string number = Called) => _service.Pbx(
+        Leg("Inserted", id, callId, "extension." + extension, "Dialing", number, "externalline.10000"),
+        Leg("Inserted", id + 1, callId, "externalline.10000", "Ringing", number, "extension." + extension));
 
     [Fact]
     public async Task OutboundCall_RingsWhenItsLineLegIsInserted()
@@ -86,5 +86,35 @@ public class PbxEventTests
         await _service.Pbx(
             Leg("Deleted", 225, 2022, "extension.103", "Connected", "*20*", "externalline.10000"),
             Leg("Deleted", 223, 2022, "extension.101", "Dialing", Called, "externalline.10000"));
+    }
+
+    [Fact]
+    public async Task OutboundCall_ToANumberOnRecordForAnotherCall_RingsOnceThatRecordIsDropped()
+    {
+        await _service.EnsureRunning();
+        await using var hub = await _service.ConnectHub();
+        var logMark = LogText().Length;
+
+        // 104's call is filed under a number that holds "102", and 102's under the number that 103 dials next.
+        await Dial(231, 2031, "104", "05551020000");
+        hub.Expect(2031, "RINGING");
+        await Dial(233, 2032, "102");
+        hub.Expect(2032, "RINGING");
+
+        // 103 dials it from an earlier call of its own, which carries no onbehlfof.
+        await _service.Pbx(
+            Leg("Inserted", 235, 2033, "extension.103", "Dialing", Called, "externalline.10000", data: ("prevCall", "2030")),
+            Leg("Inserted", 236, 2033, "externalline.10000", "Ringing", Called, "extension.103"));
+        var ringing = hub.Expect(2033, "RINGING");
+        Assert.Equal(("103", Called), ((string)ringing["callerNumber"], (string)ringing["destinationNumber"]));
+        Assert.DoesNotContain("[ERR]", LogText()[logMark..]);
+
+        await _service.Pbx(
+            Leg("Deleted", 236, 2033, "externalline.10000", "Ringing", Called, "extension.103"),
+            Leg("Deleted", 235, 2033, "extension.103", "Dialing", Called, "externalline.10000", data: ("prevCall", "2030")),
+            Leg("Deleted", 234, 2032, "externalline.10000", "Ringing", Called, "extension.102"),
+            Leg("Deleted", 233, 2032, "extension.102", "Dialing", Called, "externalline.10000"),
+            Leg("Deleted", 232, 2031, "externalline.10000", "Ringing", "05551020000", "extension.104"),
+            Leg("Deleted", 231, 2031, "extension.104", "Dialing", "05551020000", "externalline.10000"));
     }
 }

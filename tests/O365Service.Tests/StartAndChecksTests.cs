@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using O365SyncService;
 using static O365Service.Tests.ServiceFixture;
 
@@ -59,7 +61,17 @@ public class StartAndChecksTests
         await _service.Service.WaitAsync(TimeSpan.FromSeconds(30));
         Program.isServiceRestarting = false;
         mark = _service.OutputMark;
-        await Program.HealthyPortCheck();
+        // Another port whose number starts with 443 does not count.
+        var other = new TcpListener(IPAddress.Loopback, 4433);
+        other.Start();
+        try
+        {
+            await Program.HealthyPortCheck();
+        }
+        finally
+        {
+            other.Stop();
+        }
         Assert.Contains("Port status : unHealthy", _service.OutputSince(mark));
         Assert.True(Program.isServiceRestarting);
     }

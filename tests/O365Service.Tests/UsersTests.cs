@@ -59,6 +59,25 @@ public class UsersTests
     }
 
     [Fact]
+    public async Task CrossSiteRequests_AreAllowedOnlyFromTheListedOrigins()
+    {
+        await _service.EnsureRunning();
+
+        async Task<string> AllowedOrigin(string origin)
+        {
+            var preflight = new HttpRequestMessage(HttpMethod.Options, "users/authenticate");
+            preflight.Headers.Add("Origin", origin);
+            preflight.Headers.Add("Access-Control-Request-Method", "POST");
+            preflight.Headers.Add("Access-Control-Request-Headers", "content-type");
+            var response = await _service.Http.SendAsync(preflight);
+            return response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? string.Join(",", values) : null;
+        }
+
+        Assert.Equal("https://localhost", await AllowedOrigin("https://localhost"));
+        Assert.Null(await AllowedOrigin("https://elsewhere.example"));
+    }
+
+    [Fact]
     public async Task ValidateToken_RefusesExpiredForeignAndMalformedTokens()
     {
         await _service.EnsureRunning();

@@ -50,7 +50,7 @@ public class UpdateService
             if (_responseUpdate.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 Console.WriteLine("Update is starting...");
-                String result = JsonConvert.DeserializeObject<Result>(_responseBody)?.ToString();
+                String result = JsonConvert.DeserializeObject<Result>(_responseBody)?.message;
                 log.Information("Update Started : " + result);
                 StartUpdaterApp();
             }

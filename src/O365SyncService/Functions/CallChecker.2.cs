@@ -39,21 +39,20 @@ public partial class CallChecker
                             // the following if, so the prevCall lookup runs only when this whole
                             // expression holds.
                             if ((ac.ExternalParty == incomingCostumer.CallerNumber || ac.ExternalParty == incomingCostumer.DestinationNumber)
-                            && (ac.AttachedData["prevCall"] != "0" && ac.AttachedData["prevCall"] != incomingCostumer.CallID && (ac.AttachedData.ContainsKey("onbehlfof") && ac.AttachedData["onbehlfof"] != incomingCostumer.DestinationNumber || ac.AttachedData["onbehlfof"] != incomingCostumer.CallerNumber)) || int.Parse(incomingCostumer.CallID) != ac.CallID)
+                            && (ac.AttachedData["prevCall"] != "0" && ac.AttachedData["prevCall"] != incomingCostumer.CallID && ac.AttachedData.ContainsKey("onbehlfof") && (ac.AttachedData["onbehlfof"] != incomingCostumer.DestinationNumber || ac.AttachedData["onbehlfof"] != incomingCostumer.CallerNumber)) || int.Parse(incomingCostumer.CallID) != ac.CallID)
                             
                             if (!_callCheckHelperMethods.Value.IsPrevCallExist(ac.AttachedData["prevCall"]))
                             {
                                 LogHelper.Log("Hatalı kayıt bulundu => ");
                                 LogHelper.Log(incomingCostumer.ToString());
                                 LogHelper.Log(ac.ToString());
-                                // The match uses Contains on each key, but the removal uses the
-                                // exact number, so a key that merely contains the number satisfies
-                                // the test without being removed.
-                                if (CustomerDictionary.Keys.Any(key => key.Contains(incomingCostumer.CallerNumber)))
+                                // The record is removed under whichever of its numbers it is
+                                // filed under.
+                                if (CustomerDictionary.ContainsKey(incomingCostumer.CallerNumber))
                                 {
                                     CustomerDictionary.Remove(incomingCostumer.CallerNumber);
                                 }
-                                else if (CustomerDictionary.Keys.Any(key => key.Contains(incomingCostumer.DestinationNumber)))
+                                else if (CustomerDictionary.ContainsKey(incomingCostumer.DestinationNumber))
                                 {
                                     CustomerDictionary.Remove(incomingCostumer.DestinationNumber);
                                 }

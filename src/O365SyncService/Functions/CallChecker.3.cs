@@ -208,6 +208,7 @@ namespace O365SyncService.Functions
                             {
 
                                 postdata.IsConnected = true;
+                                postdata.isTransferredFromWebClient = true;
                                 SocketMessage sm = new SocketMessage();
                                 sm.callerNumber = postdata.CallerNumber;
                                 sm.callId = postdata.CallID;
@@ -586,6 +587,7 @@ namespace O365SyncService.Functions
                             {
 
                                 postdata.IsConnected = true;
+                                postdata.isTransferredFromWebClient = true;
                                 SocketMessage sm = new SocketMessage();
                                 sm.callerNumber = postdata.CallerNumber;
                                 sm.callId = postdata.CallID;

@@ -1515,8 +1515,8 @@ namespace O365SyncService.Functions
                             LogHelper.Log($" MOBILE {ac.CallID} callid {postdata.CallerNumber} numara {postdata.DestinationNumber} numaralı dahiliye connected oldu. Durumu = Connected/Active , Yön = Inbound");
                         }
                         else if (ac.Status == ConnectionStatus.Connected && postdata.isMobile && ac.DN != null && ac.InternalParty == null && !String.IsNullOrEmpty(postdata.TransferedNumber)
-                                && ac.DN.ToString().Contains("extension") && ac.DN.Number == postdata.TransferedNumber && ac.ExternalParty == postdata.CallerNumber && postdata.isMobile
-                                || ac.DN.Number == postdata.CallerNumber && ac.ExternalParty == postdata.TransfererNumber)
+                                && ac.DN.ToString().Contains("extension") && (ac.DN.Number == postdata.TransferedNumber && ac.ExternalParty == postdata.CallerNumber && postdata.isMobile
+                                || ac.DN.Number == postdata.CallerNumber && ac.ExternalParty == postdata.TransfererNumber))
                         {
                             // Outbound attended transfers are left alone, and the method stops
                             // here without running the checks below.
@@ -1611,10 +1611,11 @@ namespace O365SyncService.Functions
 
                             bool isdeleted = CustomerDictionary.Remove(postdata.CallerNumber);
                             LogHelper.Log("Kayıt silindi mi => " + isdeleted.ToString());
-                            if (isdeleted)
-                                postdata = null;
-
                             LogHelper.Log($"MOBILE {ac.CallID} callid {postdata.CallerNumber} numara {postdata.DestinationNumber} numaralı dahiliye ile görüştü. Telefon mobile istemci tarafından kapatıldı.Durumu = HANGUP-Normal , Yön = Internal");
+                            // Once its record is removed the call is closed, and the checks below,
+                            // which all read the record, have nothing left to do.
+                            if (isdeleted)
+                                return;
                         }
                     }
 
@@ -1648,10 +1649,11 @@ namespace O365SyncService.Functions
 
                             bool isdeleted = CustomerDictionary.Remove(postdata.CallerNumber);
                             LogHelper.Log("Kayıt silindi mi => " + isdeleted.ToString());
-                            if (isdeleted)
-                                postdata = null;
-
                             LogHelper.Log($"MOBILE {ac.CallID} callid {postdata.CallerNumber} numara {postdata.DestinationNumber} numaralı dahiliye ile görüştü. Telefon mobile istemci tarafından kapatıldı.Durumu = HANGUP-Normal , Yön = Internal");
+                            // Once its record is removed the call is closed, and the checks below,
+                            // which all read the record, have nothing left to do.
+                            if (isdeleted)
+                                return;
                         }
                     }
 

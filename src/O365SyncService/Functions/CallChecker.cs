@@ -602,7 +602,7 @@ namespace O365SyncService.Functions
                                         {
                                             if (!RingGroup[newCall.callId].ContainsKey(newCall.destinationNumber))
                                             {
-                                                RingGroup[newCall.callId].Add(newCall.destinationNumber, callData);
+                                                RingGroup[newCall.callId].Add(newCall.destinationNumber, newCall);
                                                 var ringToRinging = new SocketMessage()
                                                 {
                                                     callerNumber = newCall.callerNumber,
@@ -622,7 +622,7 @@ namespace O365SyncService.Functions
                                             }
                                             else
                                             {
-                                                RingGroup[newCall.callId][newCall.destinationNumber] = callData;
+                                                RingGroup[newCall.callId][newCall.destinationNumber] = newCall;
                                             }
                                         }
                                         else
@@ -649,9 +649,10 @@ namespace O365SyncService.Functions
                                             await _messageHubContext.Clients.All.SendAsync("ServerMessage", socketMessage);
                                         }
                                         // The member counts as seen in this pass, which the group
-                                        // check after the scan relies on.
+                                        // check after the scan relies on. A call tracked until now
+                                        // as an ordinary one is tracked as a ring group from here.
                                         destinationNumbersRingAll.Add(newCall.destinationNumber);
-                                        ActiveCalls.Add((UInt32) activeConnection.CallID, newCall);
+                                        ActiveCalls[(UInt32) activeConnection.CallID] = newCall;
                                     }
                                     else if (!ActiveCalls.TryGetValue((UInt32)activeConnection.CallID, out var call))
                                     {

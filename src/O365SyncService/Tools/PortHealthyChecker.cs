@@ -14,7 +14,7 @@ namespace O365SyncService.Tools
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
                     FileName = "/bin/bash",
-                    Arguments = $"-c \"netstat -tuln | grep :{port}\"",
+                    Arguments = $"-c \"netstat -tuln | grep ':{port}[[:space:]]'\"",
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     UseShellExecute = false,
@@ -58,7 +58,7 @@ namespace O365SyncService.Tools
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
                     FileName = "/bin/bash",
-                    Arguments = $"-c \"ss -tuln | grep :{port}\"",
+                    Arguments = $"-c \"ss -tuln | grep ':{port}[[:space:]]'\"",
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     UseShellExecute = false,
