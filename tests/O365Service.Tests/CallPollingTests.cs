@@ -1,4 +1,3 @@
-using Newtonsoft.Json.Linq;
 using static O365Service.Tests.ServiceFixture;
 
 namespace O365Service.Tests;
@@ -389,28 +388,17 @@ public class CallPollingTests
         await _service.Pbx(
             Leg("Inserted", 314, 1111, "extension.101", "Established", Caller, "queue.800"),
             Leg("Inserted", 315, 1111, "extension.102", "Established", Caller, "queue.800"));
-        Assert.NotNull(Until(hub, 1111, "RINGING", "102"));
+        Assert.NotNull(hub.Next(1111, "RINGING", "102"));
 
         await _service.Pbx(Leg("Updated", 314, 1111, "extension.101", "Finished", Caller, "queue.800"));
-        Assert.NotNull(Until(hub, 1111, "ACTIVE", "101"));
+        Assert.NotNull(hub.Next(1111, "ACTIVE", "101"));
 
         await _service.Pbx(
             Leg("Deleted", 315, 1111, "extension.102", "Established", Caller, "queue.800"),
             Leg("Deleted", 314, 1111, "extension.101", "Finished", Caller, "queue.800"),
             Leg("Deleted", 313, 1111, "queue.800", "Finished", Caller, "externalline.10000"),
             Leg("Deleted", 311, 1111, "externalline.10000", "Connected", Caller, "extension.103"));
-        Assert.Equal("NORMAL", (string)Until(hub, 1111, "HANGUP", "101")?["hangupReason"]);
+        Assert.Equal("NORMAL", (string)hub.Next(1111, "HANGUP", "101")?["hangupReason"]);
         Assert.DoesNotContain("[ERR]", LogText()[logMark..]);
-    }
-
-    /// <summary>The first call state for this call with this status and destination; those before it are passed over.</summary>
-    private static JObject Until(HubClient hub, int callId, string status, string destination)
-    {
-        for (var message = hub.Next(callId); message != null; message = hub.Next(callId))
-        {
-            if ((string)message["status"] == status && (string)message["destinationNumber"] == destination) return message;
-        }
-
-        return null;
     }
 }

@@ -235,6 +235,14 @@ public sealed class HubClient : IAsyncDisposable
         return item == null ? null : JObject.Parse(item.Value.Text);
     }
 
+    /// <summary>The first call state for this call id with this status and destination; null when none comes in time.</summary>
+    public JObject Next(int callId, string status, string destination)
+    {
+        var item = Take(item => item.Text.Contains($"\"callId\":\"{callId}\"") && item.Text.Contains($"\"status\":\"{status}\"")
+            && item.Text.Contains($"\"destinationNumber\":\"{destination}\""), TimeSpan.FromSeconds(10));
+        return item == null ? null : JObject.Parse(item.Value.Text);
+    }
+
     /// <summary>The next call state for this call id, which must have this status.</summary>
     public JObject Expect(int callId, string status)
     {

@@ -62,16 +62,9 @@ public class StartAndChecksTests
         Program.isServiceRestarting = false;
         mark = _service.OutputMark;
         // Another port whose number starts with 443 does not count.
-        var other = new TcpListener(IPAddress.Loopback, 4433);
+        using var other = new TcpListener(IPAddress.Loopback, 4433);
         other.Start();
-        try
-        {
-            await Program.HealthyPortCheck();
-        }
-        finally
-        {
-            other.Stop();
-        }
+        await Program.HealthyPortCheck();
         Assert.Contains("Port status : unHealthy", _service.OutputSince(mark));
         Assert.True(Program.isServiceRestarting);
     }
