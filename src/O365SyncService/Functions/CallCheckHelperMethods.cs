@@ -28,8 +28,8 @@ public class CallCheckHelperMethods
          {
              foreach (var call in keyValuePair.Value) 
              {
-                 LogHelper.Log(postdata.ToString(),"C:\\Users\\Administrator\\Desktop\\O365ServiceV20\\O365Service\\Functions\\CallCheckHelperMethods.cs",32);
-                 LogHelper.Log(call.ToString(),"C:\\Users\\Administrator\\Desktop\\O365ServiceV20\\O365Service\\Functions\\CallCheckHelperMethods.cs",33);
+                 LogHelper.Log(postdata.ToString());
+                 LogHelper.Log(call.ToString());
                  if (caller.Equals(call.ExternalParty)) 
                  {
                      sayac++;

@@ -325,8 +325,8 @@ namespace O365SyncService.Functions
                                     && callData.status == ConnectionStatus.Finished
                                     && !activeConnection.DN.ToString().Contains("ivr"))
                                 {
-                                    LogHelper.Log($"Transfer acsi aşağıda", "C:\\Users\\Administrator\\Desktop\\O365ServiceV20\\O365Service\\Functions\\CallChecker.cs", 350);
-                                    LogHelper.Log($"{activeConnection.ToString()}", "C:\\Users\\Administrator\\Desktop\\O365ServiceV20\\O365Service\\Functions\\CallChecker.cs", 351);
+                                    LogHelper.Log("Transfer acsi aşağıda");
+                                    LogHelper.Log(activeConnection.ToString());
                                     // The flag and AttendedCallId are set further down, when a
                                     // later call is linked to this one. AttendedCallId then holds
                                     // that later call's id. Once that call is no longer tracked,
@@ -712,7 +712,7 @@ namespace O365SyncService.Functions
                             // Removed from both the list and the group so the member is not
                             // reported twice.
                             destinationNumbersRingAll.Remove(number);
-                            LogHelper.Log($"{string.Join(",", destinationNumbersRingAll)}", "C:\\Users\\Administrator\\Desktop\\O365ServiceV20\\O365Service\\Functions\\CallChecker.cs", 729);
+                            LogHelper.Log(string.Join(",", destinationNumbersRingAll));
                             if (RingGroup.ContainsKey(item.Key))
                             {
                                 RingGroup[item.Key].Remove(number);
@@ -730,7 +730,7 @@ namespace O365SyncService.Functions
                                     if (QueueGroupStrats[QueueIdDictionary[(Int32)callId]].Equals("RingAll"))
                                     {
                                         ActiveCalls[item.Key].destinationNumber = "ivr_pass";
-                                        LogHelper.Log("IFe girdi", "C:\\Users\\Administrator\\Desktop\\O365ServiceV20\\O365Service\\Functions\\CallChecker.cs", 742);
+                                        LogHelper.Log("IFe girdi");
                                     }
                                     else
                                     {
