@@ -163,7 +163,7 @@ namespace O365SyncService.Functions
                         awm.extensionId = postdata.DestinationNumber;
                         // The mail address is taken from the extension whose number equals the
                         // reported extension id. It is null when no extension has that number.
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "LOST RACE";
@@ -212,7 +212,7 @@ namespace O365SyncService.Functions
                         // On this path the caller number is the extension, so both the extension
                         // id and the mail lookup use CallerNumber.
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NORMAL";
@@ -256,7 +256,7 @@ namespace O365SyncService.Functions
                         // original destination.
                         awm.destinationNumber = postdata.TransferedNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "TRANSFER";
@@ -283,7 +283,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = ac.DN.Number;
                         awm.extensionId = ac.DN.Number;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == ac.DN.Number).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == ac.DN.Number).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NO_ANSWER_OR_BUSY";
@@ -312,7 +312,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NORMAL";
@@ -342,7 +342,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NO_ANSWER_OR_BUSY";
@@ -372,7 +372,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.TransferedNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -395,7 +395,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.TransferedNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -417,7 +417,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -447,7 +447,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.TransferedNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -471,7 +471,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -525,7 +525,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -549,7 +549,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.TransfererNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransfererNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransfererNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -580,7 +580,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -613,7 +613,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -635,7 +635,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -666,7 +666,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = ac.DN.Number;
                         awm.extensionId = ac.DN.Number;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == ac.DN.Number).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == ac.DN.Number).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NORMAL";
@@ -678,7 +678,7 @@ namespace O365SyncService.Functions
                         LogHelper.Log("Kayıt silindi mi => " + isdeleted.ToString());
                     }
 
-                    else if (ac.Status == ConnectionStatus.Connected && (int)postdata.CallType == 0 && ac.InternalParty != null &&
+                    else if (ac.Status == ConnectionStatus.Connected && postdata.CallType == CallType.Normal && ac.InternalParty != null &&
                         !ac.AttachedData.ContainsKey("public_push_callerid") && !postdata.isMobile &&
                         ac.InternalParty.ToString().Contains("extension") && ac.InternalParty.Number == postdata.CallerNumber && ac.DN.Number == postdata.DestinationNumber)
                     {
@@ -686,7 +686,7 @@ namespace O365SyncService.Functions
                         // TRANSFER. IsTransferHangup is set so the later mobile attended-transfer
                         // check, which needs !IsTransferHangup, does not send a second message.
                         if (!String.IsNullOrEmpty(postdata.TransfererNumber) && !postdata.isInboundAttendedTransfer
-                            && !postdata.isTransferredFromWebClient && (int)postdata.CallType == 0 && !postdata.IsConnected)
+                            && !postdata.isTransferredFromWebClient && postdata.CallType == CallType.Normal && !postdata.IsConnected)
                         {
                             postdata.isTransferred = true;
                             postdata.IsTransferHangup = true;
@@ -696,7 +696,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -728,7 +728,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -752,7 +752,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -775,7 +775,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -801,7 +801,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -824,7 +824,7 @@ namespace O365SyncService.Functions
                     {
 
                         if (!String.IsNullOrEmpty(postdata.TransfererNumber) && !postdata.isTransferredFromWebClient && !postdata.isInboundAttendedTransfer
-                            && (int)postdata.CallType == 0 && !postdata.IsConnected)
+                            && postdata.CallType == CallType.Normal && !postdata.IsConnected)
                         {
                             // The record is marked transferred but not removed, so the remaining
                             // transfer legs still find it.
@@ -835,7 +835,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -859,7 +859,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -886,7 +886,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -918,7 +918,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -947,7 +947,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLUPDATE";
                             awm.status = "TRANSFER";
                             awm.updateNumber = postdata.CallerNumber;
@@ -969,7 +969,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransfererNumber;
                             awm.extensionId = postdata.TransfererNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransfererNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransfererNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.LineNumber = "2765";
@@ -1001,7 +1001,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1028,7 +1028,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.TransferedNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1056,7 +1056,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.TransferedNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1084,7 +1084,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1112,7 +1112,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1139,7 +1139,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.TransferedNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1169,7 +1169,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = ac.DN.Number;
                             awm.extensionId = ac.DN.Number;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == ac.DN.Number).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == ac.DN.Number).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NO_ANSWER";
@@ -1197,7 +1197,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == ac.OnBehalfOf.Number).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == ac.OnBehalfOf.Number).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "CANCELLED";
@@ -1225,7 +1225,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NO_ANSWER_OR_BUSY";
@@ -1257,7 +1257,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = ac.DN.Number;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NO_ANSWER";
@@ -1281,7 +1281,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NO_ANSWER_OR_BUSY";
@@ -1307,7 +1307,7 @@ namespace O365SyncService.Functions
                                 LogHelper.Log(postdata.CallerNumber + " numara " + postdata.DestinationNumber + " numarasını arada ancak çağrıyı karşı taraf cevaplamadı. (Incoming Blind Call transfer Failed) Durumu = No Answer by Destination, Yön = Inbound");
                             }
 
-                            else if (((int)postdata.CallType) == 0 && postdata.CallerNumber == ac.InternalParty.Number && !postdata.IsConnected)
+                            else if (postdata.CallType == CallType.Normal && postdata.CallerNumber == ac.InternalParty.Number && !postdata.IsConnected)
                             {
                                 LogHelper.Log("Kapatınca");
 
@@ -1317,7 +1317,7 @@ namespace O365SyncService.Functions
                                 awm.callId = postdata.CallID;
                                 awm.destinationNumber = postdata.TransferedNumber;
                                 awm.extensionId = postdata.DestinationNumber;
-                                awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                                awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                                 awm.message = "CALLSTATE";
                                 awm.status = "HANGUP";
                                 awm.hangupReason = "NO_ANSWER_OR_BUSY";
@@ -1334,7 +1334,7 @@ namespace O365SyncService.Functions
                                 LogHelper.Log(postdata.CallerNumber + " numara " + postdata.DestinationNumber + " numarasını arada ancak çağrıyı karşı taraf cevaplamadı. (Internal Blind Call transfer Failed) Durumu = No Answer by Destination, Yön = Internal");
 
                             }
-                            else if (((int)postdata.CallType) == 0 && postdata.TransfererNumber == ac.InternalParty.Number && !postdata.IsConnected)
+                            else if (postdata.CallType == CallType.Normal && postdata.TransfererNumber == ac.InternalParty.Number && !postdata.IsConnected)
                             {
                                 LogHelper.Log("Kapatmayınca");
 
@@ -1353,7 +1353,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.TransferedNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransferedNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "CANCELLED";
@@ -1376,7 +1376,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             // NO_ANSWER when the call had rung other extensions, otherwise
@@ -1408,7 +1408,7 @@ namespace O365SyncService.Functions
                                 awm.callId = postdata.CallID;
                                 awm.destinationNumber = postdata.DestinationNumber;
                                 awm.extensionId = postdata.DestinationNumber;
-                                awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                                awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                                 awm.message = "CALLSTATE";
                                 awm.status = "HANGUP";
                                 awm.hangupReason = "VOICEMAIL";
@@ -1428,7 +1428,7 @@ namespace O365SyncService.Functions
                                 awm.callId = postdata.CallID;
                                 awm.destinationNumber = postdata.DestinationNumber;
                                 awm.extensionId = postdata.DestinationNumber;
-                                awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                                awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                                 awm.message = "CALLSTATE";
                                 awm.status = "HANGUP";
                                 awm.hangupReason = "BUSY";
@@ -1455,7 +1455,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NO_ANSWER";
@@ -1477,7 +1477,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NO_ANSWER_OR_BUSY";
@@ -1502,7 +1502,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.DestinationNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "ACTIVE";
                             awm.LineNumber = "3470";
@@ -1531,7 +1531,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.TransferedNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.LineNumber = "3499";
@@ -1560,7 +1560,7 @@ namespace O365SyncService.Functions
                             // The extension side of the record: the destination for inbound calls,
                             // the caller otherwise.
                             awm.extensionId = postdata.CallType == CallType.Inbound ? postdata.DestinationNumber : postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == (postdata.CallType == CallType.Inbound ? postdata.DestinationNumber : postdata.CallerNumber)).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == (postdata.CallType == CallType.Inbound ? postdata.DestinationNumber : postdata.CallerNumber)).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1598,7 +1598,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "NORMAL";
@@ -1636,7 +1636,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "TRANSFER";
@@ -1672,7 +1672,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "ACTIVE";
                         awm.LineNumber = "3605";
@@ -1699,7 +1699,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.TransferedNumber;
                         awm.extensionId = postdata.CallType == CallType.Inbound ? postdata.DestinationNumber : postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == (postdata.CallType == CallType.Inbound ? postdata.DestinationNumber : postdata.CallerNumber)).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == (postdata.CallType == CallType.Inbound ? postdata.DestinationNumber : postdata.CallerNumber)).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "ACTIVE";
                         awm.LineNumber = "3984";
@@ -1723,7 +1723,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "TRANSFER";
@@ -1749,7 +1749,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "TRANSFER";
@@ -1778,7 +1778,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.TransferedNumber;
                         awm.extensionId = postdata.TransfererNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.TransfererNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.TransfererNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NORMAL";
@@ -1807,7 +1807,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.TransferedNumber;
                         awm.extensionId = postdata.TransfererNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NORMAL";
@@ -1836,7 +1836,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "ACTIVE";
                         awm.LineNumber = "3811";
@@ -1861,7 +1861,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.DestinationNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.DestinationNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         // TRANSFER with updateNumber = caller if transferred, otherwise NORMAL
@@ -1888,7 +1888,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "NO_ANSWER_OR_BUSY_MOBILE";
@@ -1929,7 +1929,7 @@ namespace O365SyncService.Functions
                         awm.callId = postdata.CallID;
                         awm.destinationNumber = postdata.DestinationNumber;
                         awm.extensionId = postdata.CallerNumber;
-                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                        awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                         awm.message = "CALLSTATE";
                         awm.status = "HANGUP";
                         awm.hangupReason = "BUSY_OR_NO_ANSWER";
@@ -1958,7 +1958,7 @@ namespace O365SyncService.Functions
                             awm.callId = postdata.CallID;
                             awm.destinationNumber = postdata.DestinationNumber;
                             awm.extensionId = postdata.CallerNumber;
-                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => ((DN)x).Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
+                            awm.extensionMailAddress = PhoneSystem.Root.GetExtensions().Where(x => x.Number == postdata.CallerNumber).FirstOrDefault()?.EmailAddress;
                             awm.message = "CALLSTATE";
                             awm.status = "HANGUP";
                             awm.hangupReason = "CANCELLED";
