@@ -62,7 +62,6 @@ namespace O365SyncService.Functions
                 // here.
                 try
                 {
-                    #region 光
                     CallData postdata;
                     // The call is looked up by the external party's number. When nothing is found,
                     // a fresh CallData is used, whose empty CallID makes the check below skip all
@@ -840,8 +839,6 @@ namespace O365SyncService.Functions
                             }
                         }
                     }
-
-                    #endregion
                 }
                 catch (Exception ex)
                 {
