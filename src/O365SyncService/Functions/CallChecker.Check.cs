@@ -686,10 +686,10 @@ namespace O365SyncService.Functions
                 {
                     // Members whose number was not seen in this pass are taken as gone. Example:
                     // group keys 101, 102 and 103 with list 101 and 103 give 102.
-                    var missinganumbers = RingGroup[item.Key].Keys.ToList().Except(destinationNumbersRingAll).ToList();
-                    if (missinganumbers.Count > 0)
+                    var missingNumbers = RingGroup[item.Key].Keys.Except(destinationNumbersRingAll).ToList();
+                    if (missingNumbers.Count > 0)
                     {
-                        foreach (var number in missinganumbers)
+                        foreach (var number in missingNumbers)
                         {
                             var callId = RingGroup[item.Key][number].callId;
                             var hangup_ringgroupcall = new SocketMessage()
@@ -748,16 +748,15 @@ namespace O365SyncService.Functions
 
                 // Tracked calls that are no longer live are retired. For example, tracked 10, 11
                 // and 12 against live 11 and 13 leave 10 and 12.
-                var keyArray = new List<UInt32>(ActiveCalls.Keys);
-                if (keyArray.Except(PhoneSystem.Root.GetActiveConnectionsByCallID().Keys).Any())
+                var trackedCallIds = new List<UInt32>(ActiveCalls.Keys);
+                if (trackedCallIds.Except(PhoneSystem.Root.GetActiveConnectionsByCallID().Keys).Any())
                 {
 
                     // This is a fresh snapshot, taken after the messages above were sent.
-                    var foo_list = new List<UInt32>(PhoneSystem.Root.GetActiveConnectionsByCallID().Keys);
-                    var missings = keyArray.ToList().Except(foo_list).ToList();
-                    foreach (var missing in missings)
+                    var liveCallIds = new List<UInt32>(PhoneSystem.Root.GetActiveConnectionsByCallID().Keys);
+                    var missings = trackedCallIds.Except(liveCallIds).ToList();
+                    foreach (var id in missings)
                     {
-                        var id = missing;
                         Console.WriteLine(id);
                         // A ring-group call gets one HANGUP NO_ANSWER per remaining member; null
                         // members and members with id 0 get none.
