@@ -76,15 +76,13 @@ namespace O365SyncService
                     };
 
                     ServerCert = CertHelper.GetCertificate();
-                    PhoneSystem phoneSystem = await PhoneSystemInstance();  // Wait for the PhoneSystem instance
-                    _phoneSystem = phoneSystem;
+                    _phoneSystem = await PhoneSystemInstance();  // Wait for the PhoneSystem instance
                     PBXFQDN = _phoneSystem.GetParameterByName("PBXPUBLICIP").Value;
                     PBXPICKUPNUMBER = _phoneSystem.GetParameterByName("PICKUP").Value;
 
                     using (HttpClient client = new HttpClient())
                     {
-                        string externalIp = await client.GetStringAsync(config["ExternalIpUrl"]);
-                        externalIpAddress = externalIp;
+                        externalIpAddress = await client.GetStringAsync(config["ExternalIpUrl"]);
                         Console.WriteLine("Your External IP is  " + externalIpAddress);
                     }
 
@@ -101,9 +99,9 @@ namespace O365SyncService
                     callCheck = host.Services.GetRequiredService<CallChecker>();
                     callCheckHelperMethods = host.Services.GetRequiredService<CallCheckHelperMethods>();
                     callCheckHelperMethods.CheckCallsBeforeCallCheck();
-                    _phoneSystem.Inserted += new TCX.Configuration.NotificationEventHandler(callCheck.PhoneSystemInserted);
-                    _phoneSystem.Updated += new TCX.Configuration.NotificationEventHandler(callCheck.PhoneSystemUpdated);
-                    _phoneSystem.Deleted += new TCX.Configuration.NotificationEventHandler(callCheck.PhoneSystemDeleted);
+                    _phoneSystem.Inserted += callCheck.PhoneSystemInserted;
+                    _phoneSystem.Updated += callCheck.PhoneSystemUpdated;
+                    _phoneSystem.Deleted += callCheck.PhoneSystemDeleted;
                     await host.RunAsync();
                 }
             }

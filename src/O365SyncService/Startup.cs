@@ -89,7 +89,7 @@ namespace O365SyncService
             }
             var container = app.ApplicationServices;
 
-            CallChecker callChecker = (CallChecker)app.ApplicationServices.GetService(typeof(CallChecker));
+            CallChecker callChecker = container.GetService<CallChecker>();
 
             container.UseScheduler(scheduler =>
             {

@@ -10,8 +10,7 @@ public class MessageHub : Hub
 
     public override async Task OnConnectedAsync()
     {
-        bool _validate = JwtMiddleware.ValidateToken(Context.GetHttpContext().Request.Query["token"]);
-        if (_validate)
+        if (JwtMiddleware.ValidateToken(Context.GetHttpContext().Request.Query["token"]))
         {
             await Clients.Caller.SendAsync("GetConnectionId", Context.ConnectionId);
         }

@@ -39,9 +39,7 @@ namespace O365SyncService.Tools
                         Log.Warning($"Netstat komutu hata döndürdü: {error}");
                     }
 
-                    bool isOpen = !string.IsNullOrEmpty(output);
-
-                    return isOpen;
+                    return !string.IsNullOrEmpty(output);
                 }
             }
             catch (Exception ex)
